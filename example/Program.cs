@@ -1,0 +1,50 @@
+// The host's part, as the game and its mod loader do it: the mod loader starts Jotunn, Bone Appetit,
+// BetterTames, Epic Loot and Ashlands Feast, then the game starts its main menu and a world, runs a
+// few frames, and this prints what the plug-in made.
+//   dotnet run --project example [-- --without NAME ...]
+// NAME: a plug-in's assembly (as if it were not in the plugins folder) or an item the world lacks.
+using System;
+using System.Linq;
+using System.Reflection;
+using BepInEx.Bootstrap;
+using UnityEngine;
+
+public static class Host
+{
+    public static readonly string[] PluginAssemblies = { "Jotunn", "BoneAppetit", "BetterTames", "EpicLoot", "AshlandsFeast" };
+
+    /// The mod loader starts the plug-ins that are not left out, the first frame runs their Start,
+    /// then the game shows its main menu.
+    public static void Start(params string[] without)
+    {
+        Chainloader.Start(PluginAssemblies.Except(without).Select(Assembly.Load));
+        Engine.Frame();
+        GameHost.StartMainMenu();
+    }
+
+    static void Main(string[] args)
+    {
+        string[] without = args.SkipWhile(a => a != "--without").Skip(1).ToArray();
+        Start(without);
+        ObjectDB db = GameHost.StartWorld(without);
+        for (int i = 0; i < 3; i++) Engine.Frame();
+
+        Console.WriteLine("\nFoods:");
+        foreach (ItemDrop food in db.m_items.Where(i => i.name.StartsWith("AF_")).Select(i => i.GetComponent<ItemDrop>()))
+        {
+            ItemDrop.ItemData.SharedData s = food.m_itemData.m_shared;
+            Recipe recipe = db.m_recipes.Find(r => r.m_item == food);
+            Console.WriteLine("  " + food.name + ": " + s.m_name + ", health " + s.m_food + ", stamina " + s.m_foodStamina
+                + ", eitr " + s.m_foodEitr + ", burn time " + s.m_foodBurnTime + " s, yield " + (recipe != null ? recipe.m_amount.ToString() : "-")
+                + ", effect " + (s.m_consumeStatusEffect != null ? s.m_consumeStatusEffect.m_name : "none"));
+        }
+        Console.WriteLine("\nRecipes:");
+        foreach (Recipe r in db.m_recipes.Where(r => r.name.StartsWith("Recipe_AF_")))
+        {
+            Console.WriteLine("  " + r.name + ": x" + r.m_amount + " at " + r.m_craftingStation.name + " level " + r.m_minStationLevel + ", from "
+                + string.Join(", ", r.m_resources.Select(q => q.m_amount + " " + q.m_resItem.name)));
+        }
+        Console.WriteLine("\nCoin values: " + string.Join(", ", new[] { "BloodGoldKey", "KeysGoldUncooked", "MoldKeys" }
+            .Select(n => n + " " + db.GetItemPrefab(n).GetComponent<ItemDrop>().m_itemData.m_shared.m_value)));
+    }
+}

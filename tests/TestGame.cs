@@ -1,0 +1,56 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using Xunit;
+
+// Patches, plug-ins and the game are process-wide, so tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace AshlandsFeast.Tests
+{
+    /// The game as the example starts it: the mod loader and the main menu once per test run, then a
+    /// new world for each test.
+    static class TestGame
+    {
+        static bool started;
+
+        public static ObjectDB World(params string[] without)
+        {
+            if (!started)
+            {
+                started = true;
+                Host.Start();
+            }
+            return GameHost.StartWorld(without);
+        }
+
+        public static ItemDrop.ItemData.SharedData Shared(ObjectDB db, string prefab)
+        {
+            return db.GetItemPrefab(prefab).GetComponent<ItemDrop>().m_itemData.m_shared;
+        }
+
+        /// What the action printed to the console (the mod loader's log goes there).
+        public static string Log(Action action)
+        {
+            TextWriter console = Console.Out;
+            var text = new StringWriter();
+            Console.SetOut(text);
+            try { action(); }
+            finally { Console.SetOut(console); }
+            return text.ToString();
+        }
+
+        /// The example's whole run in a process of its own, for a start without some plug-in.
+        public static string RunExample(params string[] args)
+        {
+            var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
+            start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "Example.dll"));
+            foreach (string arg in args) start.ArgumentList.Add(arg);
+            using Process process = Process.Start(start);
+            string output = process.StandardOutput.ReadToEnd();
+            process.WaitForExit();
+            Assert.Equal(0, process.ExitCode);
+            return output;
+        }
+    }
+}

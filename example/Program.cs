@@ -8,6 +8,7 @@ using System.Linq;
 using System.Reflection;
 using BepInEx.Bootstrap;
 using UnityEngine;
+using Object = UnityEngine.Object;
 
 public static class Host
 {
@@ -46,5 +47,28 @@ public static class Host
         }
         Console.WriteLine("\nCoin values: " + string.Join(", ", new[] { "BloodGoldKey", "KeysGoldUncooked", "MoldKeys" }
             .Select(n => n + " " + db.GetItemPrefab(n).GetComponent<ItemDrop>().m_itemData.m_shared.m_value)));
+
+        Console.WriteLine("\nCreatures:");
+        foreach (int level in new[] { 1, 4 })
+        {
+            Character troll = Spawn<Character>("TrollFrost");
+            troll.SetLevel(level);
+            troll.OnDeath();
+            Object.FindObjectsOfType<Destructible>().Last().Destroy();
+            int before = Object.FindObjectsOfType<ItemDrop>().Length;
+            Object.FindObjectsOfType<MineRock5>().Last().DamageArea();
+            Console.WriteLine("  A level-" + level + " Frost Troll's statue drops " + (Object.FindObjectsOfType<ItemDrop>().Length - before) + " GoldOre");
+        }
+        Character wolf = Spawn<Character>("Wolf");
+        wolf.SetLevel(5);
+        Console.WriteLine("  A wild level-5 Wolf: scale " + wolf.transform.localScale + ", partner check range " + wolf.GetComponent<Procreation>().m_partnerCheckRange);
+        wolf.RPC_SetTamed(0L, true);
+        Console.WriteLine("  Tamed: scale " + wolf.transform.localScale + ", model " + wolf.transform.Find("Visual").localScale
+            + ", partner check range " + wolf.GetComponent<Procreation>().m_partnerCheckRange);
+    }
+
+    static T Spawn<T>(string prefab)
+    {
+        return Object.Instantiate(ZNetScene.instance.GetPrefab(prefab)).GetComponent<T>();
     }
 }

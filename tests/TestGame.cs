@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using Xunit;
 
 // Patches, plug-ins and the game are process-wide, so tests run one at a time.
@@ -12,16 +13,27 @@ namespace AshlandsFeast.Tests
     /// new world for each test.
     static class TestGame
     {
-        static bool started;
+        /// What the start printed.
+        public static string StartLog { get; private set; }
 
         public static ObjectDB World(params string[] without)
         {
-            if (!started)
-            {
-                started = true;
-                Host.Start();
-            }
+            if (StartLog == null) StartLog = Log(() => Host.Start());
             return GameHost.StartWorld(without);
+        }
+
+        /// A copy of one of the game's prefabs, as the game spawns it.
+        public static T Spawn<T>(string prefab)
+        {
+            return UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(prefab)).GetComponent<T>();
+        }
+
+        /// The objects that the action spawned.
+        public static T[] Spawned<T>(Action action)
+        {
+            T[] before = UnityEngine.Object.FindObjectsOfType<T>();
+            action();
+            return UnityEngine.Object.FindObjectsOfType<T>().Except(before).ToArray();
         }
 
         public static ItemDrop.ItemData.SharedData Shared(ObjectDB db, string prefab)

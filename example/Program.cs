@@ -65,6 +65,15 @@ public static class Host
         wolf.RPC_SetTamed(0L, true);
         Console.WriteLine("  Tamed: scale " + wolf.transform.localScale + ", model " + wolf.transform.Find("Visual").localScale
             + ", partner check range " + wolf.GetComponent<Procreation>().m_partnerCheckRange);
+
+        Console.WriteLine("\nThe inventory, after a meal of Magma Fish Stew and Hearty Oat Porridge, with an iron sword and chest armor:");
+        Player player = Player.m_localPlayer;
+        foreach (string food in new[] { "AF_MagmaFishStew", "AF_HeartyOatPorridge" }) player.EatFood(db.GetItemPrefab(food).GetComponent<ItemDrop>().m_itemData);
+        foreach (string gear in new[] { "SwordIron", "ArmorIronChest" }) player.EquipItem(db.GetItemPrefab(gear).GetComponent<ItemDrop>().m_itemData);
+        InventoryGui.instance.Show();
+        for (int i = 0; i < 5; i++) Engine.Frame();
+        string panel = Object.FindObjectsOfType<TMPro.TMP_Text>().Single(t => t.name == "Label").text;
+        Console.WriteLine(System.Text.RegularExpressions.Regex.Replace(panel, "<[^>]*>", ""));
     }
 
     static T Spawn<T>(string prefab)

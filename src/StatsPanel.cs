@@ -739,13 +739,13 @@ namespace AshlandsFeast
         }
 
         [HarmonyFinalizer]
-        static Exception Finalizer(object[] __args, Piece.Requirement[] __state, Exception __exception)
+        static Exception Finalizer(Recipe __1, Piece.Requirement[] __state, Exception __exception)
         {
             try
             {
                 if (__state != null)
                 {
-                    Recipe r = __args[1] as Recipe;
+                    Recipe r = __1;
                     if (r != null) r.m_resources = __state;
                 }
             }

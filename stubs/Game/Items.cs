@@ -46,7 +46,7 @@ public class ItemDrop : MonoBehaviour
 
         public HitData.DamageTypes GetDamage() { return m_shared.m_damages; }
 
-        public enum ItemType { None, Material, Consumable, OneHandedWeapon, Chest, Legs, Helmet }
+        public enum ItemType { Material, Consumable, OneHandedWeapon, Chest }
 
         [Serializable]
         public class SharedData
@@ -157,15 +157,11 @@ public class HitData
             }
         }
 
-        public DamageModifier GetModifier(DamageType type)
-        {
-            return mods.TryGetValue(type, out DamageModifier mod) ? mod : DamageModifier.Normal;
-        }
-
         /// Resistant halves, very resistant quarters, weak x1.5, very weak doubles, immune stops.
         internal float Factor(DamageType type)
         {
-            switch (GetModifier(type))
+            mods.TryGetValue(type, out DamageModifier mod);
+            switch (mod)
             {
                 case DamageModifier.Resistant: return 0.5f;
                 case DamageModifier.VeryResistant: return 0.25f;

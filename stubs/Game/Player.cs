@@ -135,7 +135,7 @@ public class SEMan
 
 public static class Skills
 {
-    public enum SkillType { None, Swords, Cooking }
+    public enum SkillType { None }
 }
 
 public class UITooltip : MonoBehaviour

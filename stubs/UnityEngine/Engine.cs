@@ -18,8 +18,7 @@ namespace UnityEngine
 
         public static GameObject Instantiate(GameObject original) { return Instantiate(original, null); }
 
-        /// Clones the object with its children and components. Public fields (and [SerializeField]
-        /// ones) are copied; [Serializable] plain classes are deep-copied, references to engine
+        /// Clones the object with its children and components. Public fields are copied; [Serializable] plain classes are deep-copied, references to engine
         /// objects inside the clone point at the clone's own, other engine objects are kept.
         public static GameObject Instantiate(GameObject original, Transform parent)
         {
@@ -63,7 +62,7 @@ namespace UnityEngine
             {
                 foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
                 {
-                    if ((f.IsPublic || f.IsDefined(typeof(SerializeField))) && !f.IsNotSerialized && !f.IsInitOnly)
+                    if (f.IsPublic && !f.IsNotSerialized && !f.IsInitOnly)
                         f.SetValue(to, CopyValue(f.GetValue(from), map));
                 }
             }
@@ -104,7 +103,6 @@ namespace UnityEngine
                 c.gameObject.components.Remove(c);
                 c.destroyed = true;
             }
-            else if (obj != null) obj.destroyed = true;
         }
 
         public static void DontDestroyOnLoad(Object obj) { }
@@ -116,17 +114,12 @@ namespace UnityEngine
         }
     }
 
-    [AttributeUsage(AttributeTargets.Field)]
-    public class SerializeField : Attribute { }
-
     public sealed class GameObject : Object
     {
         internal readonly List<Component> components = new List<Component>();
         internal bool active = true;
 
         public Transform transform { get; private set; }
-
-        public GameObject() : this("New Game Object") { }
 
         public GameObject(string name, params Type[] components)
         {
@@ -230,10 +223,7 @@ namespace UnityEngine
         }
     }
 
-    public class Behaviour : Component
-    {
-        public bool enabled = true;
-    }
+    public class Behaviour : Component { }
 
     public class MonoBehaviour : Behaviour { }
 
@@ -248,11 +238,7 @@ namespace UnityEngine
         internal readonly List<Transform> children = new List<Transform>();
         public Vector3 localScale = Vector3.one;
 
-        public Transform parent
-        {
-            get { return parentTransform; }
-            set { SetParent(value, true); }
-        }
+        public Transform parent { get { return parentTransform; } }
 
         public void SetParent(Transform newParent, bool worldPositionStays)
         {
@@ -261,10 +247,6 @@ namespace UnityEngine
             if (newParent != null) newParent.children.Add(this);
             if (gameObject.activeInHierarchy) gameObject.Wake();
         }
-
-        public int childCount { get { return children.Count; } }
-
-        public Transform GetChild(int index) { return children[index]; }
 
         /// A child by name, or a path of names separated by '/'.
         public Transform Find(string path)
@@ -309,7 +291,7 @@ namespace UnityEngine
             Live.RemoveAll(c => c.destroyed);
             foreach (Component c in Live.ToArray())
             {
-                if (c.destroyed || !c.gameObject.activeInHierarchy || (c is Behaviour b && !b.enabled)) continue;
+                if (c.destroyed || !c.gameObject.activeInHierarchy) continue;
                 if (!c.started)
                 {
                     c.started = true;

@@ -106,7 +106,7 @@ namespace UnityEngine.UI
 {
     public class CanvasScaler : Behaviour
     {
-        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
+        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize }
         public ScaleMode uiScaleMode;
         public Vector2 referenceResolution = new Vector2(800f, 600f);
         public float matchWidthOrHeight;
@@ -125,7 +125,7 @@ namespace UnityEngine.EventSystems
 {
     public class PointerEventData
     {
-        public enum InputButton { Left, Right, Middle }
+        public enum InputButton { Left, Right }
         public InputButton button;
         public Vector2 delta;
     }
@@ -140,10 +140,10 @@ namespace TMPro
 {
     using UnityEngine;
 
-    public enum TextAlignmentOptions { TopLeft, Top, Center, Left }
+    public enum TextAlignmentOptions { TopLeft }
     public enum TextWrappingModes { NoWrap, Normal }
-    public enum TextOverflowModes { Overflow, Ellipsis, Truncate }
-    public enum FontStyles { Normal, Bold, Italic }
+    public enum TextOverflowModes { Overflow }
+    public enum FontStyles { Normal }
 
     /// Text whose preferred size follows its text: the longest line (rich-text tags not counted)
     /// at half the font size per character, and 1.2 font sizes per line.

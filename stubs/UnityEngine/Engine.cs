@@ -18,8 +18,9 @@ namespace UnityEngine
 
         public static GameObject Instantiate(GameObject original) { return Instantiate(original, null); }
 
-        /// Clones the object with its children and components. Public fields are copied; [Serializable] plain classes are deep-copied, references to engine
-        /// objects inside the clone point at the clone's own, other engine objects are kept.
+        /// Clones the object with its children and components. Public fields are copied; [Serializable]
+        /// plain classes are deep-copied, references to engine objects inside the clone point at the
+        /// clone's own, other engine objects are kept.
         public static GameObject Instantiate(GameObject original, Transform parent)
         {
             var map = new Dictionary<object, object>(ReferenceEqualityComparer.Instance);

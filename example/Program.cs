@@ -76,7 +76,8 @@ public static class Host
         Console.WriteLine(System.Text.RegularExpressions.Regex.Replace(panel, "<[^>]*>", ""));
     }
 
-    static T Spawn<T>(string prefab)
+    /// A copy of one of the game's prefabs, as the game spawns it.
+    public static T Spawn<T>(string prefab)
     {
         return Object.Instantiate(ZNetScene.instance.GetPrefab(prefab)).GetComponent<T>();
     }

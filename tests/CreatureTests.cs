@@ -16,10 +16,10 @@ namespace AshlandsFeast.Tests
         static int TissueFrom(int level)
         {
             Destructible statue;
-            if (level == 0) statue = TestGame.Spawn<Destructible>("TrollFrost_Dead");
+            if (level == 0) statue = Host.Spawn<Destructible>("TrollFrost_Dead");
             else
             {
-                var troll = TestGame.Spawn<Character>("TrollFrost");
+                var troll = Host.Spawn<Character>("TrollFrost");
                 troll.SetLevel(level);
                 statue = TestGame.Spawned<Destructible>(troll.OnDeath).Single();
             }
@@ -57,7 +57,7 @@ namespace AshlandsFeast.Tests
         public void StarredCreaturesGrowAndTamesOnlyInLooks()
         {
             TestGame.World();
-            var wolf = TestGame.Spawn<Character>("Wolf");
+            var wolf = Host.Spawn<Character>("Wolf");
             wolf.SetLevel(5);
             Assert.Equal((1.92f, 1f, 6.4f), Size(wolf), new ScaleComparer());
             // Tamed: the body and the range are back to normal, only the model grows.
@@ -66,12 +66,12 @@ namespace AshlandsFeast.Tests
             wolf.RPC_SetTamed(0L, false);
             Assert.Equal((1.92f, 1f, 6.4f), Size(wolf), new ScaleComparer());
 
-            var tame = TestGame.Spawn<Character>("Wolf");
+            var tame = Host.Spawn<Character>("Wolf");
             tame.RPC_SetTamed(0L, true);
             tame.SetLevel(5);
             Assert.Equal((1.2f, 1.6f, 4f), Size(tame), new ScaleComparer());
             // A level with a star setup of its own keeps the game's own size.
-            var setup = TestGame.Spawn<Character>("Wolf");
+            var setup = Host.Spawn<Character>("Wolf");
             setup.SetLevel(3);
             Assert.Equal((1.2f, 1.1f, 4f), Size(setup), new ScaleComparer());
         }
@@ -91,7 +91,7 @@ namespace AshlandsFeast.Tests
         {
             TestGame.World();
             Assert.Contains("BetterTames star limit raised to 5 stars (2 of 2 places patched).", TestGame.StartLog);
-            var tame = TestGame.Spawn<Character>("Chicken");
+            var tame = Host.Spawn<Character>("Chicken");
             tame.SetLevel(5);
             Leveling.OnDeath(tame);
             Leveling.OnDeath(tame);
@@ -100,7 +100,7 @@ namespace AshlandsFeast.Tests
             BetterTames.Plugin.offspringStarChance.Value = 100;
             try
             {
-                var newborn = TestGame.Spawn<Character>("Chicken");
+                var newborn = Host.Spawn<Character>("Chicken");
                 newborn.SetLevel(5);
                 Offspring.AdjustNewbornLevel(newborn);
                 Offspring.AdjustNewbornLevel(newborn);
@@ -111,7 +111,7 @@ namespace AshlandsFeast.Tests
 
         static Character Hatch(int quality, bool tamed)
         {
-            var egg = TestGame.Spawn<EggGrow>("ChickenEgg");
+            var egg = Host.Spawn<EggGrow>("ChickenEgg");
             egg.GetComponent<ItemDrop>().m_itemData.m_quality = quality;
             egg.m_tamed = tamed;
             return TestGame.Spawned<Character>(egg.GrowUpdate).Single();

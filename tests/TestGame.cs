@@ -22,12 +22,6 @@ namespace AshlandsFeast.Tests
             return GameHost.StartWorld(without);
         }
 
-        /// A copy of one of the game's prefabs, as the game spawns it.
-        public static T Spawn<T>(string prefab)
-        {
-            return UnityEngine.Object.Instantiate(ZNetScene.instance.GetPrefab(prefab)).GetComponent<T>();
-        }
-
         /// The objects that the action spawned.
         public static T[] Spawned<T>(Action action)
         {

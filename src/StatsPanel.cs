@@ -308,14 +308,14 @@ namespace AshlandsFeast
             }
         }
 
-        static string Pct(float multiplier)
+        static string Pct(float multiplier, bool lowerIsGood = true)
         {
             float pct = (multiplier - 1f) * 100f;
             // Within half a percent of x1 the row counts as normal. Below 1 means less damage and
-            // is shown green. For example, 0.75 gives "x0.75  (-25%)" and 1.5 gives "x1.5
-            // (+50%)".
+            // is shown green, unless lowerIsGood is false (move speed). For example, 0.75 gives
+            // "x0.75  (-25%)" and 1.5 gives "x1.5  (+50%)".
             if (Mathf.Abs(pct) < 0.5f) return "<color=" + Dim + ">normal</color>";
-            string color = pct < 0f ? Good : Bad;
+            string color = (pct < 0f) == lowerIsGood ? Good : Bad;
             return "<color=" + color + ">x" + multiplier.ToString("0.##") + "  (" + (pct > 0f ? "+" : "") + pct.ToString("0") + "%)</color>";
         }
 
@@ -495,7 +495,7 @@ namespace AshlandsFeast
                   .Append("   regen x").Append(eitrRegen.ToString("0.##")).Append("\n");
             sb.Append("<color=" + Dim + ">Carry weight  </color>").Append(p.GetMaxCarryWeight().ToString("0")).Append("\n");
             float move = 1f + p.GetEquipmentMovementModifier();
-            sb.Append("<color=" + Dim + ">Move speed (gear)  </color>").Append(Pct(move)).Append("\n");
+            sb.Append("<color=" + Dim + ">Move speed (gear)  </color>").Append(Pct(move, false)).Append("\n");
 
             // Trimming the last newline keeps an empty line out of the measured box height.
             return sb.ToString().TrimEnd('\n');

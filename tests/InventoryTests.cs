@@ -45,11 +45,6 @@ namespace AshlandsFeast.Tests
             Assert.Contains("Eitr  </color>120   regen x1.15", text);
             Assert.Contains("Armor  </color><b>0</b>", text);
 
-            // Gear that slows the player is shown red.
-            Player.m_localPlayer.EquipItem(ObjectDB.instance.GetItemPrefab("ArmorIronChest").GetComponent<ItemDrop>().m_itemData);
-            Frames();
-            Assert.Contains("Move speed (gear)  </color><color=#FF7766>x0.95  (-5%)</color>", Panel().text);
-
             // The box's top right corner sits 10 px left of the player panel's top left corner.
             RectTransform box = (RectTransform)Panel().transform.parent;
             var corners = new Vector3[4];

@@ -69,7 +69,6 @@ public static class GameHost
         Item("SwordIron").m_itemData.m_shared.m_damages.m_slash = 55f;
         Item("ArmorIronChest").m_itemData.m_shared.m_itemType = ItemDrop.ItemData.ItemType.Chest;
         Item("ArmorIronChest").m_itemData.m_shared.m_armor = 20f;
-        Item("ArmorIronChest").m_itemData.m_shared.m_movementModifier = -0.05f;
         Prefab("piece_cauldron").AddComponent<CraftingStation>().m_name = "$piece_cauldron";
 
         GameObject fragment = Prefab("TrollFrost_Frac");

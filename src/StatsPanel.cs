@@ -93,7 +93,7 @@ namespace AshlandsFeast
                     if (text != LastText || justShown)
                     {
                         LastText = text;
-                        Label.fontSize = (float)(AshlandsFeastPlugin.StatsFont != null ? AshlandsFeastPlugin.StatsFont.Value : 17);
+                        Label.fontSize = AshlandsFeastPlugin.StatsFont != null ? AshlandsFeastPlugin.StatsFont.Value : 17;
                         Label.text = text;
                         // The mesh is rebuilt before measuring so the preferred size matches the
                         // new text and font size.
@@ -161,7 +161,7 @@ namespace AshlandsFeast
             boxImage.raycastTarget = true;
             box.AddComponent<StatsPanelDrag>();
 
-            GameObject lab = UnityEngine.Object.Instantiate(((Component)anchor).gameObject);
+            GameObject lab = UnityEngine.Object.Instantiate(anchor.gameObject);
             lab.name = "Label";
             lab.transform.SetParent(box.transform, false);
             // The copy keeps only its text component; the other behaviours copied from the armor
@@ -376,7 +376,6 @@ namespace AshlandsFeast
             unit.m_damage.m_lightning = 100f;
             unit.m_damage.m_poison = 100f;
             unit.m_damage.m_spirit = 100f;
-            HitData.DamageModifier _;
             unit.ApplyResistance(mods, out _);
             float[] game = { unit.m_damage.m_blunt, unit.m_damage.m_slash, unit.m_damage.m_pierce, unit.m_damage.m_fire,
                 unit.m_damage.m_frost, unit.m_damage.m_lightning, unit.m_damage.m_poison, unit.m_damage.m_spirit };
@@ -743,11 +742,7 @@ namespace AshlandsFeast
         {
             try
             {
-                if (__state != null)
-                {
-                    Recipe r = __1;
-                    if (r != null) r.m_resources = __state;
-                }
+                if (__state != null && __1 != null) __1.m_resources = __state;
             }
             catch (Exception) { }
             // Returning the exception keeps whatever error the call raised unchanged.

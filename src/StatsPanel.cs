@@ -443,32 +443,30 @@ namespace AshlandsFeast
             HitData hit = new HitData();
             hit.m_damage = baseDamage;
             if (sem != null) sem.ModifyAttack(Skills.SkillType.None, ref hit);
-            float[] bargs = { baseDamage.m_blunt, baseDamage.m_slash, baseDamage.m_pierce, baseDamage.m_fire,
+            float[] befores = { baseDamage.m_blunt, baseDamage.m_slash, baseDamage.m_pierce, baseDamage.m_fire,
                 baseDamage.m_frost, baseDamage.m_lightning, baseDamage.m_poison, baseDamage.m_spirit };
             float[] afters = { hit.m_damage.m_blunt, hit.m_damage.m_slash, hit.m_damage.m_pierce, hit.m_damage.m_fire,
                 hit.m_damage.m_frost, hit.m_damage.m_lightning, hit.m_damage.m_poison, hit.m_damage.m_spirit };
             bool any = false;
-            float tb = 0f;
-            float ta = 0f;
-            for (int i = 0; i < bargs.Length; i++)
+            float totalAfter = 0f;
+            for (int i = 0; i < befores.Length; i++)
             {
                 // Types with nothing before and after buffs are left out. If every type is left
                 // out, "none" is shown.
-                if (bargs[i] < 0.05f && afters[i] < 0.05f) continue;
+                if (befores[i] < 0.05f && afters[i] < 0.05f) continue;
                 any = true;
-                tb += bargs[i];
-                ta += afters[i];
+                totalAfter += afters[i];
                 sb.Append("<color=" + Dim + ">").Append(TypeNames[i]).Append("</color>  ");
                 if (hasWeapon) sb.Append(Dmg(afters[i]));
                 // This is the buff ratio minus one. For example, 100 to 120 gives +0.2, shown as
                 // "+20%". A type that only appears through buffs has a zero base and shows no
                 // ratio.
-                float b = bargs[i] > 0.0001f ? afters[i] / bargs[i] - 1f : 0f;
+                float b = befores[i] > 0.0001f ? afters[i] / befores[i] - 1f : 0f;
                 if (Mathf.Abs(b) >= 0.0005f)
                     sb.Append(hasWeapon ? "  " : "").Append(Bonus(b)).Append(hasWeapon ? "  <color=" + Dim + ">from buffs</color>" : "");
                 sb.Append("\n");
             }
-            if (hasWeapon && any) sb.Append("<color=" + Dim + ">Total  </color>").Append(Dmg(ta)).Append("\n");
+            if (hasWeapon && any) sb.Append("<color=" + Dim + ">Total  </color>").Append(Dmg(totalAfter)).Append("\n");
             if (!any) sb.Append("<color=" + Dim + ">none</color>\n");
 
             sb.Append("\n<b>Vitals</b>\n");

@@ -167,9 +167,9 @@ namespace AshlandsFeast
                     new AcceptableValueRange<int>(0, 10000), new ConfigurationManagerAttributes { IsAdminOnly = true }));
             // Any of the three price settings re-applies all three groups. That is harmless,
             // because unchanged values are written again without logging.
-            KeyPrice.SettingChanged += delegate { ApplyKeyPrice(ObjectDB.instance); };
-            CastPrice.SettingChanged += delegate { ApplyKeyPrice(ObjectDB.instance); };
-            MouldPrice.SettingChanged += delegate { ApplyKeyPrice(ObjectDB.instance); };
+            KeyPrice.SettingChanged += delegate { ApplyTraderPrices(ObjectDB.instance); };
+            CastPrice.SettingChanged += delegate { ApplyTraderPrices(ObjectDB.instance); };
+            MouldPrice.SettingChanged += delegate { ApplyTraderPrices(ObjectDB.instance); };
 
             StatsShow = Config.Bind("Stats panel", "Show", true,
                 "Show the character stats panel next to the inventory (only on your own game, the server does not use it).");
@@ -221,8 +221,8 @@ namespace AshlandsFeast
                     GameObject src = PrefabManager.Instance.GetPrefab(f.Base);
                     if (src == null)
                     {
-                        CustomItem bap = ItemManager.Instance.GetItem(f.Base);
-                        if (bap != null) src = bap.ItemPrefab;
+                        CustomItem appetitItem = ItemManager.Instance.GetItem(f.Base);
+                        if (appetitItem != null) src = appetitItem.ItemPrefab;
                     }
                     if (src == null)
                     {
@@ -421,7 +421,7 @@ namespace AshlandsFeast
         }
 
         // Last coin value applied, per item prefab.
-        private static readonly Dictionary<string, int> KeyPricesApplied = new Dictionary<string, int>();
+        private static readonly Dictionary<string, int> PricesApplied = new Dictionary<string, int>();
         private static readonly Dictionary<string, int> GroupLogged = new Dictionary<string, int>();
 
         // The unfired Deep North items ("Cast: ...") and their moulds ("Mould: ...").
@@ -448,11 +448,11 @@ namespace AshlandsFeast
             drop.m_itemData.m_shared.m_value = entry.Value;
             // The value is written on every call. The log line appears only when it differs from
             // the last value applied to that prefab, and the first time a prefab is seen.
-            if (!KeyPricesApplied.TryGetValue(prefabName, out int prev) || prev != entry.Value)
+            if (!PricesApplied.TryGetValue(prefabName, out int prev) || prev != entry.Value)
             {
                 // Recorded even when log is false, so Casts and Moulds are tracked per prefab
                 // while LogGroup reports them as one line.
-                KeyPricesApplied[prefabName] = entry.Value;
+                PricesApplied[prefabName] = entry.Value;
                 if (log)
                     Log.LogInfo(label + " (" + prefabName + ") is worth " + entry.Value + " coins to traders" + (entry.Value <= 0 ? " (not sellable)." : "."));
             }
@@ -469,7 +469,7 @@ namespace AshlandsFeast
             Log.LogInfo(label + " (" + count + " items) are worth " + entry.Value + " coins each to traders" + (entry.Value <= 0 ? " (not sellable)." : "."));
         }
 
-        internal static void ApplyKeyPrice(ObjectDB db)
+        internal static void ApplyTraderPrices(ObjectDB db)
         {
             try
             {
@@ -488,8 +488,8 @@ namespace AshlandsFeast
         internal static void AddRecipes(ObjectDB db)
         {
             // Runs before the empty-database guard below, so trader prices are still applied when
-            // no recipes can be added yet. ApplyKeyPrice tolerates a null db.
-            ApplyKeyPrice(db); // also for reloads where just the recipes re-run
+            // no recipes can be added yet. ApplyTraderPrices tolerates a null db.
+            ApplyTraderPrices(db); // also for reloads where just the recipes re-run
             // Recipes need a filled item database and a recipe list. Without them, nothing below
             // can find prefabs or base recipes.
             if (db == null || db.m_items == null || db.m_items.Count == 0 || db.m_recipes == null) return;
@@ -535,8 +535,8 @@ namespace AshlandsFeast
                 foreach (Ing ing in f.Ingredients)
                 {
                     GameObject go = FindItem(db, ing.Item);
-                    ItemDrop id = go != null ? go.GetComponent<ItemDrop>() : null;
-                    if (id == null)
+                    ItemDrop ingredientDrop = go != null ? go.GetComponent<ItemDrop>() : null;
+                    if (ingredientDrop == null)
                     {
                         Log.LogError("Ingredient '" + ing.Item + "' not found; recipe for " + f.Id + " not added.");
                         ok = false;
@@ -544,7 +544,7 @@ namespace AshlandsFeast
                     }
                     // No extra cost per station level, and m_recover is set to true for every
                     // ingredient.
-                    reqs.Add(new Piece.Requirement { m_resItem = id, m_amount = ing.Amount, m_amountPerLevel = 0, m_recover = true });
+                    reqs.Add(new Piece.Requirement { m_resItem = ingredientDrop, m_amount = ing.Amount, m_amountPerLevel = 0, m_recover = true });
                 }
                 if (!ok) continue;
 

@@ -46,8 +46,7 @@ internal static class BetterTamesCap
             int done = 0;
             if (PatchOne(harmony, offspring, "AdjustNewbornLevel")) done++;
             if (PatchOne(harmony, leveling, "OnDeath")) done++;
-            // 5 stars matches CapLevel 6.
-            AshlandsFeastPlugin.Log.LogInfo("BetterTames star limit raised to " + 5
+            AshlandsFeastPlugin.Log.LogInfo("BetterTames star limit raised to " + (CapLevel - 1)
                 + " stars (" + done + " of 2 places patched).");
             PatchEggs(harmony);
         }
